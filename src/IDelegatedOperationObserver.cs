@@ -1,0 +1,10 @@
+namespace DriverClrWrapper
+{
+    /// <summary>
+    /// Receives progress reports from a delegated operation.
+    /// </summary>
+    internal interface IDelegatedOperationObserver
+    {
+        void NotifyProgressChanged(string report);
+    }
+}
