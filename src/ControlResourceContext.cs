@@ -9,6 +9,7 @@ using Nordeno.CodeMaintenance;
 using Print3d;
 using Print3d.Drivers;
 using Property = Print3d.Drivers.Property;
+using OperationContext = DriverWrapperContracts.OperationContext;
 
 namespace DriverClrWrapper
 {
@@ -27,6 +28,12 @@ namespace DriverClrWrapper
 		{
 			_request = request;
 			OutputProperties = new List<Property>();
+		}
+
+		public ControlResourceContext(IExtensionWrapperContext extensionWrapperContext, ControlResourceRequest request)
+			: this(request)
+		{
+			_extensionOperationContext = new ExtensionOperationContext(extensionWrapperContext, request.OperationId);
 		}
 
 		public override string Action => _request.Action;

@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading;
 using DriverWrapperContracts;
 using Print3d.Drivers;
+using OperationContext = DriverWrapperContracts.OperationContext;
 
 namespace DriverClrWrapper
 {

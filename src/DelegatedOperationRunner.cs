@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using DriverWrapperContracts;
-using Materialise.Threading;
+using Nordeno.Threading;
 
 namespace DriverClrWrapper
 {

@@ -45,7 +45,7 @@ namespace DriverClrWrapper
 			_wrapperContext.NotifyPropertiesChanged(properties.Select(p => new DriverWrapperContracts.Property { Name = p.Name, Value = p.Value }).ToArray());
 		}
 
-		Event IEventFactory.CreateEvent(Type eventType)
+		Print3d.Drivers.Event IEventFactory.CreateEvent(Type eventType)
 		{
 			return EventFactory.CreateEvent(eventType, _wrapperContext);
 		}

@@ -5,6 +5,7 @@ using DriverWrapperContracts;
 using Nordeno.Collections;
 using Print3d;
 using Print3d.Drivers;
+using OperationContext = DriverWrapperContracts.OperationContext;
 
 namespace DriverClrWrapper
 {

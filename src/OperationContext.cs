@@ -140,7 +140,7 @@ namespace DriverClrWrapper
             return ((IExtensionOperationContext)_extensionOperationContext).DelegateControlResourceAsync(parameters);
         }
 
-        ControlResourceInputItem IExtensionOperationContext.CreateControlResourceInputItemFromFile(
+        Print3d.Drivers.ControlResourceInputItem IExtensionOperationContext.CreateControlResourceInputItemFromFile(
             string fullPath,
             string name
         )
@@ -148,7 +148,7 @@ namespace DriverClrWrapper
             return ((IExtensionOperationContext)_extensionOperationContext).CreateControlResourceInputItemFromFile(fullPath, name);
         }
 
-        ControlResourceInputParameter IExtensionOperationContext.CreateControlResourceInputParameter(
+        Print3d.Drivers.ControlResourceInputParameter IExtensionOperationContext.CreateControlResourceInputParameter(
             string name,
             string value
         )

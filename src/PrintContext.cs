@@ -2,6 +2,7 @@ using System.Threading;
 using DriverWrapperContracts;
 using Print3d.Drivers;
 using IOperationContext = Print3d.Drivers.IOperationContext;
+using OperationContext = DriverWrapperContracts.OperationContext;
 
 namespace DriverClrWrapper
 {

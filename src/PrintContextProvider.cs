@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using DriverWrapperContracts;
-using Materialise.Linq;
+using Nordeno.Linq;
 using Print3d.Drivers;
 
 namespace DriverClrWrapper

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using DriverWrapperContracts;
-using Materialise.IO;
+using Nordeno.IO;
 using Print3d.Drivers;
 
 namespace DriverClrWrapper
