@@ -46,11 +46,14 @@ namespace DriverClrWrapper
             }
 
             var task = Task.Factory.StartNew(() => (TResponse)_extensionWrapperContext.DelegateOperation(request), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-            while (!task.IsCompleted)
+            bool completed;
+            do
             {
                 // Wakes on completion or a progress signal. Cancellation throws
                 // OperationCanceledException here but does not stop the running delegated call.
                 Task.WhenAny(task, _progressChanged.WaitOneAsync()).Wait(cancellationToken);
+                // Read before draining, so reports queued before completion are all passed on.
+                completed = task.IsCompleted;
 
                 string report;
                 // Drains everything queued, since one signal can stand for several reports.
@@ -58,7 +61,7 @@ namespace DriverClrWrapper
                 {
                     ProgressChanged(report);
                 }
-            }
+            } while (!completed);
 
             return task;
         }
