@@ -35,7 +35,7 @@ namespace SampleDevice
             {
                 context.SetOutputData(new MemoryStream(input.ToArray().Reverse().ToArray()));
             }
-            else if (context.EventId != null && context.EventId.StartsWith("Forward:"))
+            else if (context.EventId.StartsWith("Forward:"))
             {
                 var customEvent = (CustomEvent)eventFactory.CreateEvent(typeof(CustomEvent));
                 customEvent.EventId = context.EventId.Substring("Forward:".Length);

@@ -128,7 +128,7 @@ namespace SampleDevice
         /// </summary>
         private void UpdateManifest(GetExtensionManifestContext context)
         {
-            var listed = (context.TargetDriverProcessors ?? Enumerable.Empty<ProcessorInformation>()).Select(p => p.Id).ToList();
+            var listed = context.TargetDriverProcessors.Select(p => p.Id).ToList();
             var own = Processors.ToList();
             context.UpdateProcessors(own.Where(p => !listed.Contains(p.Id)), listed.Where(id => own.All(p => p.Id != id)));
             context.CanControlResource = true;
