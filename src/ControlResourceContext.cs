@@ -34,6 +34,8 @@ namespace DriverClrWrapper
 			: this(request)
 		{
 			_extensionOperationContext = new ExtensionOperationContext(extensionWrapperContext, request.OperationId);
+			if (!request.ProgressDisabled)
+				_extensionOperationContext.ProgressChanged = ReportProgress;
 		}
 
 		public override string Action => _request.Action;

@@ -25,7 +25,7 @@ namespace DriverClrWrapper
 		{
 			// The inner context is keyed by the request's operation identifier, so delegated work
 			// and progress are tied to this operation.
-			_extensionOperationContext = new ExtensionOperationContext(extensionWrapperContext, request.OperationId);
+			_extensionOperationContext = new ExtensionOperationContext(extensionWrapperContext, request.OperationId) { ProgressChanged = ReportProgress };
 			_request = request;
 		}
 
