@@ -54,12 +54,11 @@ namespace DriverClrWrapper
 
 					try
 					{
-						var driverContext = (IOperationContext)operation;
 						try
 						{
 							// The call is synchronous. The operation stays registered for its
 							// whole duration, so cancel and pause can find it.
-							_driver.ExecuteOperation(driverContext);
+							_driver.ExecuteOperation((IOperationContext)operation);
 						}
 						catch (Print3d.Drivers.AlreadyProcessedException e)
 						{

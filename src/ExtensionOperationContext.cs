@@ -92,12 +92,10 @@ namespace DriverClrWrapper
                 Action = parameters.Action,
                 InputItems = parameters.InputItems == null ? null : parameters.InputItems
                     .Cast<ControlResourceInputItem>()
-                    .Select(i => new { Path = i.FilePath, i.Name })
-                    .Select(a => new System.Collections.Generic.KeyValuePair<string, string>(a.Path, a.Name))
+                    .Select(i => new System.Collections.Generic.KeyValuePair<string, string>(i.FilePath, i.Name))
                     .ToArray(),
                 InputParameters = parameters.InputParameters == null ? null : parameters.InputParameters
-                    .Select(a => new { a.Name, a.Value })
-                    .Select(a => new System.Collections.Generic.KeyValuePair<string, string>(a.Name, a.Value))
+                    .Select(p => new System.Collections.Generic.KeyValuePair<string, string>(p.Name, p.Value))
                     .ToArray(),
                 OperationId = _operationId,
                 OutputDirectory = parameters.OutputDirectory,
