@@ -30,7 +30,7 @@ namespace DriverClrWrapper
             // A null result for an unknown upload is cached too, so later calls for that id return
             // null without asking the monitor again. Under contention the factory may run more
             // than once.
-            return _printContexts.GetOrAdd(uploadId, e =>
+            return _printContexts.GetOrAdd(uploadId, _ =>
             {
                 var request = _monitorWrapperContext.TryGetPrintRequest(uploadId);
                 if (request == null)
